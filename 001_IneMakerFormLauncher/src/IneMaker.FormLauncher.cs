@@ -41,7 +41,7 @@ internal static class Program
     [STAThread]
     private static void Main()
     {
-        string launcher = Environment.ProcessPath ?? throw new InvalidOperationException("Başlatıcı yolu bulunamadı.");
+        string launcher = System.Reflection.Assembly.GetEntryAssembly()?.Location ?? throw new InvalidOperationException("Başlatıcı yolu bulunamadı.");
         // The package shares the launcher's name, e.g. Survey.exe opens Survey.inemaker.
         string packagePath = Path.ChangeExtension(launcher, ".inemaker");
         if (!File.Exists(packagePath))
@@ -61,7 +61,7 @@ internal static class Program
         {
             FileName = exe,
             UseShellExecute = true,
-            ArgumentList = { "--inemaker-form", packagePath }
+            Arguments = "--inemaker-form \"" + packagePath + "\""
         });
     }
 
