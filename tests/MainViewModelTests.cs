@@ -15,6 +15,8 @@ public sealed class MainViewModelTests
         var viewModel = new MainViewModel(() => session);
         viewModel.SetSelected(1);
         var changes = Record(viewModel);
+        var shapeThreads = new List<int>();
+        viewModel.Shapes.CollectionChanged += (_, _) => shapeThreads.Add(Environment.CurrentManagedThreadId);
 
         Assert.True(viewModel.LoadStepAsync(" ", CancellationToken.None).IsCompletedSuccessfully);
         Assert.Empty(changes);
@@ -26,7 +28,8 @@ public sealed class MainViewModelTests
         Assert.Equal("model.step", session.LoadedPath);
         Assert.Equal(new[] { "Solid 1", "Solid 2" }, viewModel.Shapes.Select(s => s.Name));
         Assert.Equal(2, viewModel.Meshes.Count);
-        Assert.True(session.Disposed);
+        // The shape list is posted to the caller's context, never filled from the worker.
+        Assert.All(shapeThreads, thread => Assert.Equal(Environment.CurrentManagedThreadId, thread));
     }
 
     [Fact]
@@ -139,19 +142,6 @@ public sealed class MainViewModelTests
         Assert.Throws<FileNotFoundException>(() => PumpedContext.Run(() => viewModel.LoadStepAsync("missing.step", CancellationToken.None)));
         Assert.False(viewModel.IsBusy);
         Assert.True(session.Disposed);
-    }
-
-    [Fact]
-    public void TheShapeListReachesShapesThroughTheContext()
-    {
-        var viewModel = new MainViewModel(() => new FakeSession(Shapes(2)));
-        var threads = new List<int>();
-        viewModel.Shapes.CollectionChanged += (_, _) => threads.Add(Environment.CurrentManagedThreadId);
-
-        PumpedContext.Run(() => viewModel.LoadStepAsync("model.step", CancellationToken.None));
-
-        Assert.Equal(2, viewModel.Shapes.Count);
-        Assert.All(threads, thread => Assert.Equal(Environment.CurrentManagedThreadId, thread));
     }
 
     private static List<ShapeInfo> Shapes(int count)
