@@ -8,10 +8,14 @@ namespace Tests;
 
 public sealed class MainViewModelTests
 {
+    // Opened once the load has yielded to the pump, so that the worker never ends before the caller
+    // awaits it and the continuation always follows the progress reports.
+    private readonly ManualResetEventSlim _callerAwaits = new();
+
     [Fact]
     public void LoadStepListsShapesAndTessellatesEachWithProgress()
     {
-        var session = new FakeSession(Shapes(2));
+        var session = Session(2);
         var viewModel = new MainViewModel(() => session);
         viewModel.SetSelected(1);
         var changes = Record(viewModel);
@@ -21,7 +25,7 @@ public sealed class MainViewModelTests
         Assert.True(viewModel.LoadStepAsync(" ", CancellationToken.None).IsCompletedSuccessfully);
         Assert.Empty(changes);
 
-        PumpedContext.Run(() => viewModel.LoadStepAsync("model.step", CancellationToken.None));
+        Pump(() => viewModel.LoadStepAsync("model.step", CancellationToken.None));
 
         Assert.Equal(new[] { "busy", "Loading STEP...", "5%", "Preparing tessellation...", "52%", "Tessellating 1/2",
             "100%", "Tessellating 2/2", "Done", "SelectedShapeId", "idle" }, changes);
@@ -36,25 +40,27 @@ public sealed class MainViewModelTests
     public void CancelEndsInCanceledKeepingTheMeshesSoFar()
     {
         using var cts = new CancellationTokenSource();
-        var viewModel = new MainViewModel(() => new FakeSession(Shapes(3)) { Mesh = _ => { cts.Cancel(); return new MeshData(); } });
-        PumpedContext.Run(() => viewModel.LoadStepAsync("model.step", cts.Token));
+        var canceling = Session(3);
+        canceling.Mesh = _ => { cts.Cancel(); return new MeshData(); };
+        var viewModel = new MainViewModel(() => canceling);
+        Pump(() => viewModel.LoadStepAsync("model.step", cts.Token));
         Assert.Equal(("Canceled", 1), (viewModel.ProgressText, viewModel.Meshes.Count));
 
         // Canceled before the load: the file is not even read.
-        var session = new FakeSession(Shapes(3));
+        var session = Session(3);
         viewModel = new MainViewModel(() => session);
-        PumpedContext.Run(() => viewModel.LoadStepAsync("model.step", cts.Token));
+        Pump(() => viewModel.LoadStepAsync("model.step", cts.Token));
         Assert.Equal(("Canceled", 0, null), (viewModel.ProgressText, viewModel.Meshes.Count, session.LoadedPath));
     }
 
     [Fact]
     public void LoadShapeListReplacesShapesAndClearsMeshes()
     {
-        var sessions = new Queue<FakeSession>(new[] { new FakeSession(Shapes(2)), new FakeSession(Shapes(3)) });
+        var sessions = new Queue<FakeSession>(new[] { Session(2), Session(3) });
         var viewModel = new MainViewModel(sessions.Dequeue);
-        PumpedContext.Run(() => viewModel.LoadStepAsync("a.step", CancellationToken.None));
+        Pump(() => viewModel.LoadStepAsync("a.step", CancellationToken.None));
 
-        PumpedContext.Run(() => viewModel.LoadShapeListAsync("b.step", CancellationToken.None));
+        Pump(() => viewModel.LoadShapeListAsync("b.step", CancellationToken.None));
 
         Assert.Equal(3, viewModel.Shapes.Count);
         Assert.Empty(viewModel.Meshes);
@@ -64,8 +70,8 @@ public sealed class MainViewModelTests
     [Fact]
     public void SetSelectedKeepsTheIdAndLooksUpTheName()
     {
-        var viewModel = new MainViewModel(() => new FakeSession(Shapes(2)));
-        PumpedContext.Run(() => viewModel.LoadStepAsync("model.step", CancellationToken.None));
+        var viewModel = new MainViewModel(() => Session(2));
+        Pump(() => viewModel.LoadStepAsync("model.step", CancellationToken.None));
 
         viewModel.SetSelected(2);
         Assert.Equal((2, "Solid 2"), (viewModel.SelectedShapeId, viewModel.SelectedShapeName));
@@ -113,8 +119,8 @@ public sealed class MainViewModelTests
     [InlineData(2001, 2.0, 1.2)]
     public void DetailFollowsTheShapeCount(int count, double deflection, double angular)
     {
-        var session = new FakeSession(Shapes(count));
-        PumpedContext.Run(() => new MainViewModel(() => session).LoadStepAsync("model.step", CancellationToken.None));
+        var session = Session(count);
+        Pump(() => new MainViewModel(() => session).LoadStepAsync("model.step", CancellationToken.None));
 
         Assert.Equal(new[] { (deflection, angular) }, session.Tessellations.Distinct());
     }
@@ -122,12 +128,11 @@ public sealed class MainViewModelTests
     [Fact]
     public void AShapeThatFailsToTessellateIsSkipped()
     {
-        var viewModel = new MainViewModel(() => new FakeSession(Shapes(3))
-        {
-            Mesh = id => id switch { 1 => throw new InvalidOperationException(), 2 => null, _ => new MeshData() },
-        });
+        var session = Session(3);
+        session.Mesh = id => id switch { 1 => throw new InvalidOperationException(), 2 => null, _ => new MeshData() };
+        var viewModel = new MainViewModel(() => session);
 
-        PumpedContext.Run(() => viewModel.LoadStepAsync("model.step", CancellationToken.None));
+        Pump(() => viewModel.LoadStepAsync("model.step", CancellationToken.None));
 
         Assert.Single(viewModel.Meshes);
         Assert.Equal(3, viewModel.Shapes.Count);
@@ -136,16 +141,41 @@ public sealed class MainViewModelTests
     [Fact]
     public void ALoadErrorReachesTheCallerWithBusyCleared()
     {
-        var session = new FakeSession(Shapes(1)) { LoadError = new FileNotFoundException() };
+        var session = Session(1);
+        session.LoadError = new FileNotFoundException();
         var viewModel = new MainViewModel(() => session);
 
-        Assert.Throws<FileNotFoundException>(() => PumpedContext.Run(() => viewModel.LoadStepAsync("missing.step", CancellationToken.None)));
+        Assert.Throws<FileNotFoundException>(() => Pump(() => viewModel.LoadStepAsync("missing.step", CancellationToken.None)));
         Assert.False(viewModel.IsBusy);
         Assert.True(session.Disposed);
     }
 
-    private static List<ShapeInfo> Shapes(int count)
-        => Enumerable.Range(1, count).Select(i => new ShapeInfo { ShapeId = i, Name = $"Solid {i}" }).ToList();
+    private FakeSession Session(int count)
+        => new(Enumerable.Range(1, count).Select(i => new ShapeInfo { ShapeId = i, Name = $"Solid {i}" }).ToList(), _callerAwaits);
+
+    /// <summary>
+    /// Runs a load under a UI context of the test's own, which runs what is posted to it, in order,
+    /// until the load ends.
+    /// </summary>
+    private void Pump(Func<Task> start)
+    {
+        var previous = SynchronizationContext.Current;
+        var context = new PumpedContext();
+        SynchronizationContext.SetSynchronizationContext(context);
+        try
+        {
+            _callerAwaits.Reset();
+            var task = start();
+            _callerAwaits.Set();
+            task.ContinueWith(_ => context.Queue.CompleteAdding(), TaskScheduler.Default);
+            foreach (var (callback, state) in context.Queue.GetConsumingEnumerable()) callback(state);
+            task.GetAwaiter().GetResult();
+        }
+        finally
+        {
+            SynchronizationContext.SetSynchronizationContext(previous);
+        }
+    }
 
     private static List<string> Record(MainViewModel viewModel)
     {
@@ -160,15 +190,19 @@ public sealed class MainViewModelTests
         return changes;
     }
 
-    private sealed class FakeSession(IReadOnlyList<ShapeInfo> shapes) : IStepBridgeSession
+    private sealed class FakeSession(IReadOnlyList<ShapeInfo> shapes, ManualResetEventSlim callerAwaits) : IStepBridgeSession
     {
-        public Func<int, MeshData> Mesh { get; init; } = _ => new MeshData();
-        public Exception LoadError { get; init; }
+        public Func<int, MeshData> Mesh { get; set; } = _ => new MeshData();
+        public Exception LoadError { get; set; }
         public List<(double, double)> Tessellations { get; } = new();
         public string LoadedPath { get; private set; }
         public bool Disposed { get; private set; }
 
-        public void LoadStep(string path) => LoadedPath = LoadError is null ? path : throw LoadError;
+        public void LoadStep(string path)
+        {
+            callerAwaits.Wait();
+            LoadedPath = LoadError is null ? path : throw LoadError;
+        }
 
         public IReadOnlyList<ShapeInfo> GetShapeList() => shapes;
 
@@ -181,31 +215,10 @@ public sealed class MainViewModelTests
         public void Dispose() => Disposed = true;
     }
 
-    /// <summary>
-    /// A UI thread of the test's own: runs what is posted to it, in order, until the task ends.
-    /// </summary>
     private sealed class PumpedContext : SynchronizationContext
     {
-        private readonly BlockingCollection<(SendOrPostCallback, object)> _queue = new();
+        public BlockingCollection<(SendOrPostCallback, object)> Queue { get; } = new();
 
-        public override void Post(SendOrPostCallback d, object state) => _queue.Add((d, state));
-
-        public static void Run(Func<Task> start)
-        {
-            var previous = Current;
-            var context = new PumpedContext();
-            SetSynchronizationContext(context);
-            try
-            {
-                var task = start();
-                task.ContinueWith(_ => context._queue.CompleteAdding(), TaskScheduler.Default);
-                foreach (var (callback, state) in context._queue.GetConsumingEnumerable()) callback(state);
-                task.GetAwaiter().GetResult();
-            }
-            finally
-            {
-                SetSynchronizationContext(previous);
-            }
-        }
+        public override void Post(SendOrPostCallback d, object state) => Queue.Add((d, state));
     }
 }
