@@ -21,7 +21,7 @@ public sealed class StepBridgeSession : IStepBridgeSession
             _shapes.Add(new ShapeInfo { ShapeId = _shapes.Count + 1, Name = match.Groups[1].Value.Replace("''", "'") });
     }
 
-    public IReadOnlyList<ShapeInfo> GetShapeList() => _shapes.ToList();
+    public IReadOnlyList<ShapeInfo> GetShapeList() => _shapes;
 
     public MeshData Tessellate(int shapeId, double deflection, double angularDeflection)
         => _shapes.Any(s => s.ShapeId == shapeId) ? new MeshData() : null;
