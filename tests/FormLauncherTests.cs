@@ -12,7 +12,7 @@ public sealed class FormLauncherTests : IDisposable
     // into their own bin/<Configuration>/net48/.
     private static readonly string Configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
     private static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
-    private static readonly string LauncherBin = Path.Combine(Root, "001_IneMakerFormLauncher/src/bin", Configuration, "net48");
+    private static readonly string LauncherBin = Path.Combine(Root, "IneMaker.FormLauncher/bin", Configuration, "net48");
     private static readonly string HostStandIn = Path.Combine(Root, "stubs/Cynolor/bin", Configuration, "net48/Cynolor.exe");
 
     private readonly string _dir = Directory.CreateTempSubdirectory().FullName;
