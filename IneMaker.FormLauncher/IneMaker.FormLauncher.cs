@@ -67,26 +67,26 @@ internal static class Program
 
     private static string? FindCynolor(string launcher)
     {
-        var roots = new List<string?>();
+        var candidates = new List<string?>();
         string pathFile = Path.ChangeExtension(launcher, ".cynolor-path");
         // The 4096-byte cap keeps a malformed sidecar from being read whole; read errors just skip
         // this candidate.
         if (File.Exists(pathFile) && new FileInfo(pathFile).Length <= 4096)
         {
-            try { roots.Add(File.ReadAllText(pathFile).Trim()); } catch { }
+            try { candidates.Add(File.ReadAllText(pathFile).Trim()); } catch { }
         }
-        roots.Add(Environment.GetEnvironmentVariable("CYNOLOR_EXE"));
+        candidates.Add(Environment.GetEnvironmentVariable("CYNOLOR_EXE"));
         foreach (RegistryKey root in new[] { Registry.CurrentUser, Registry.LocalMachine })
         using (RegistryKey? key = root.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\App Paths\Cynolor.exe"))
-            roots.Add(key?.GetValue(null) as string);
-        roots.Add(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Cynolor", "Cynolor.exe"));
-        roots.Add(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "Cynolor", "Cynolor.exe"));
+            candidates.Add(key?.GetValue(null) as string);
+        candidates.Add(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Cynolor", "Cynolor.exe"));
+        candidates.Add(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "Cynolor", "Cynolor.exe"));
 
         // Candidates are tried in insertion order, so the sidecar path file wins over the
         // environment variable, then the per-user and machine App Paths entries, then the two
         // default install folders. Nulls and unparsable paths are dropped before probing.
-        return roots
-            .Select(TryFullPath).Where(path => path != null)!
+        return candidates
+            .Select(TryFullPath).Where(path => path != null)
             .FirstOrDefault(path => SupportsFormMode(path!));
     }
 
