@@ -145,9 +145,7 @@ public sealed class MainViewModel : System.ComponentModel.INotifyPropertyChanged
     }
 
 
-#pragma warning disable 0067
     public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
-#pragma warning restore 0067
 
     /// <summary>
     /// Blank or whitespace paths return at once without touching busy state or collections.
